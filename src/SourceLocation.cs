@@ -1,0 +1,3 @@
+namespace Translator.IR;
+
+public sealed record SourceLocation(string File, int Line);
