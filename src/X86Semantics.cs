@@ -210,7 +210,7 @@ public static class X86Semantics
         // OF is computed only for a single-bit rotate, as the new top bit XOR the carry out;
         // otherwise it is kept.
         bool overflow = bits == 1
-            ? ((((current & 0x8000) != 0) ^ carry))
+            ? ((current & 0x8000) != 0) ^ carry
             : previous.OF;
         return (current, previous with { CF = carry, OF = overflow });
     }
